@@ -25,6 +25,19 @@ namespace Sellalor.ThinAPI
             }
             public CryptListItem() { this.creationTime = DateTime.Now; }
         }
+        private static Dictionary<string, CryptListItem> cryptList = new Dictionary<string, CryptListItem>();
+        // The entry created for this public key; null when there is none or it has expired.
+        public static CryptListItem getCryptListItem(string publicKey)
+        {
+            lock (cryptList)
+            {
+                CryptListItem LItem;
+                if (!cryptList.TryGetValue(publicKey, out LItem)) return null;
+                if (!LItem.hasExpired()) return LItem;
+                cryptList.Remove(publicKey);
+                return null;
+            }
+        }
         public string EncStr;
         public string PublicKey;
         public int Rc;                  // return code when using EncryptString, Rc=0, no conversion was done.
@@ -62,6 +75,7 @@ namespace Sellalor.ThinAPI
             initCypher();
             CryptListItem LItem = new CryptListItem();
             LItem.DHCrypt = DHCrypt;
+            lock (cryptList) cryptList[PublicKey] = LItem;
         }
         // initialise a new conversion, following the constructior call.
         public void Init(string remoteServer)
