@@ -1,5 +1,9 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
 using Sellalor.ThinAPI;
 using Xunit;
 
@@ -7,6 +11,52 @@ namespace Sellalor.ThinAPI.Tests
 {
     public class DHCypherTests
     {
+        static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void InitExchangesKeysAndEncodeStrEncryptsForTheServer()
+        {
+            string url = "http://127.0.0.1:" + FreePort();
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(url + "/");
+            listener.Start();
+            string rawUrl = null;
+            TestServer server = null;
+            Task serve = Task.Run(() =>
+            {
+                HttpListenerContext context = listener.GetContext();
+                rawUrl = context.Request.RawUrl;
+                server = new TestServer(context.Request.QueryString["pubkey"]);
+                byte[] body = Encoding.UTF8.GetBytes("{\"key\":\"" + Uri.EscapeDataString(server.Response) + "\",\"pin\":\"a%2bb\"}");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            DHCypher client = new DHCypher();
+            client.Init(url);
+            serve.Wait(10000);
+            listener.Stop();
+            Assert.Equal("/getdhkey?pubkey=" + client.PublicKey, rawUrl);
+            Assert.Equal(server.Response, client.getRemoteKey());
+            Assert.Equal("a+b", client.getRemotePin());
+            Assert.Equal("clear text", server.Decrypt(client.EncodeStr("clear text")));
+        }
+
+        [Fact]
+        public void InitWithoutServerLeavesKeyAndPinEmpty()
+        {
+            DHCypher client = new DHCypher();
+            client.Init("http://127.0.0.1:" + FreePort());
+            Assert.Equal("", client.getRemoteKey());
+            Assert.Equal("", client.getRemotePin());
+        }
+
         [Fact]
         public void CommunicationConstructorsWithoutListEntryDoNothing()
         {
