@@ -3,8 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using System.Threading.Tasks;
-using Sellalor.ThinAPI;
 using Xunit;
 
 namespace Sellalor.ThinAPI.Tests
@@ -29,18 +27,17 @@ namespace Sellalor.ThinAPI.Tests
             listener.Start();
             string rawUrl = null;
             TestServer server = null;
-            Task serve = Task.Run(() =>
+            listener.BeginGetContext(result =>
             {
-                HttpListenerContext context = listener.GetContext();
+                HttpListenerContext context = listener.EndGetContext(result);
                 rawUrl = context.Request.RawUrl;
                 server = new TestServer(context.Request.QueryString["pubkey"]);
                 byte[] body = Encoding.UTF8.GetBytes("{\"key\":\"" + Uri.EscapeDataString(server.Response) + "\",\"pin\":\"a%2bb\"}");
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
-            });
+            }, null);
             DHCypher client = new DHCypher();
             client.Init(url);
-            serve.Wait(10000);
             listener.Stop();
             Assert.Equal("/getdhkey?pubkey=" + client.PublicKey, rawUrl);
             Assert.Equal(server.Response, client.getRemoteKey());
