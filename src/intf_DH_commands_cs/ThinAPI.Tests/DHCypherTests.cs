@@ -52,6 +52,7 @@ namespace Sellalor.ThinAPI.Tests
             client.Init("http://127.0.0.1:" + FreePort());
             Assert.Equal("", client.getRemoteKey());
             Assert.Equal("", client.getRemotePin());
+            Assert.Equal("", client.EncodeStr("clear text"));
         }
 
         [Fact]
@@ -80,9 +81,9 @@ namespace Sellalor.ThinAPI.Tests
         {
             DHCypher client = new DHCypher();
             TestServer server = new TestServer(Uri.UnescapeDataString(client.PublicKey));
-            DHCypher logon = new DHCypher(DHCypher.getCryptListItem(client.PublicKey), server.Response, "user", "secret");
+            DHCypher logon = new DHCypher(DHCypher.getCryptListItem(client.PublicKey), server.Response, "user", "s&c=t%");
             Assert.Equal(1, logon.Rc);
-            Assert.Equal("username=user&password=secret", server.Decrypt(logon.EncStr));
+            Assert.Equal("username=user&password=s%26c%3dt%25", server.Decrypt(logon.EncStr));
         }
 
         [Fact]
@@ -95,6 +96,13 @@ namespace Sellalor.ThinAPI.Tests
             Assert.Null(DHCypher.getCryptListItem(client.PublicKey));
             creationTime.SetValue(item, DateTime.Now);
             Assert.Null(DHCypher.getCryptListItem(client.PublicKey));
+            // an entry that is not looked up goes when a later one is added
+            DHCypher other = new DHCypher();
+            item = DHCypher.getCryptListItem(other.PublicKey);
+            creationTime.SetValue(item, DateTime.Now.AddSeconds(-61));
+            new DHCypher();
+            creationTime.SetValue(item, DateTime.Now);
+            Assert.Null(DHCypher.getCryptListItem(other.PublicKey));
         }
     }
 }

@@ -75,7 +75,13 @@ namespace Sellalor.ThinAPI
             initCypher();
             CryptListItem LItem = new CryptListItem();
             LItem.DHCrypt = DHCrypt;
-            lock (cryptList) cryptList[PublicKey] = LItem;
+            lock (cryptList)
+            {
+                // drop expired entries, also those that were never looked up.
+                foreach (string key in new List<string>(cryptList.Keys))
+                    if (cryptList[key].hasExpired()) cryptList.Remove(key);
+                cryptList[PublicKey] = LItem;
+            }
         }
         // initialise a new conversion, following the constructior call.
         public void Init(string remoteServer)
@@ -122,7 +128,7 @@ namespace Sellalor.ThinAPI
             Array.Copy(xresponse, 0, sessionID, 0, 8);
             Array.Copy(xresponse, 8, xsessionID, 0, xresponse.Length - 8);
             byte[] secretKey = DHCrypt.DeriveKeyMaterial(CngKey.Import(xsessionID, CngKeyBlobFormat.EccPublicBlob));
-            string cmdLine = String.Format("username={0}&password={1}", username, password);
+            string cmdLine = String.Format("username={0}&password={1}", HttpUtility.UrlEncode(username), HttpUtility.UrlEncode(password));
             EncStr = EncryptAES(cmdLine, secretKey, sessionID);
             Rc = 1;
         }
@@ -210,6 +216,12 @@ namespace Sellalor.ThinAPI
         }
         public string EncodeStr(string clearText)
         {
+            // no key was exchanged: no conversion is done, EncStr empty.
+            if (String.IsNullOrEmpty(this.remoteKey))
+            {
+                EncStr = "";
+                return EncStr;
+            }
             byte[] sessionId = new byte[8];
             byte[] xresponse = Convert.FromBase64String(this.remoteKey);
             byte[] xsessionID = new byte[xresponse.Length - 8];
