@@ -144,8 +144,8 @@ namespace Sellalor.ThinAPI
                 {
                     using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, aesAlg.CreateEncryptor(), CryptoStreamMode.Write))
                     {
-                        byte[] message2 = UTF8Encoding.UTF8.GetBytes(message);
-                        csEncrypt.Write(message2, 0, message2.Length);
+                        byte[] messageBytes = UTF8Encoding.UTF8.GetBytes(message);
+                        csEncrypt.Write(messageBytes, 0, messageBytes.Length);
                         csEncrypt.Close();
                         encrypted = msEncrypt.ToArray();
                     }
@@ -189,9 +189,9 @@ namespace Sellalor.ThinAPI
                         {
                             string result = streamReader.ReadToEnd();
                             var serializer = new JavaScriptSerializer();
-                            var result1 = serializer.Deserialize<Dictionary<string, string>>(result);
-                            remoteKey = HttpUtility.UrlDecode(result1["key"]);
-                            if (result1.ContainsKey("pin")) remotePin = HttpUtility.UrlDecode(result1["pin"]);
+                            var keyData = serializer.Deserialize<Dictionary<string, string>>(result);
+                            remoteKey = HttpUtility.UrlDecode(keyData["key"]);
+                            if (keyData.ContainsKey("pin")) remotePin = HttpUtility.UrlDecode(keyData["pin"]);
                         }
                         this.keyExchanged = true;
                     }
