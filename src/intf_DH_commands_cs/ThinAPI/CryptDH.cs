@@ -106,10 +106,10 @@ namespace Sellalor.ThinAPI
             DHCrypt = LItem.DHCrypt;
             byte[] sessionID = new byte[8];
             byte[] xresponse = Convert.FromBase64String(response);
-            byte[] xsessionID = new byte[xresponse.Length - 8];
+            byte[] remotePublicKey = new byte[xresponse.Length - 8];
             Array.Copy(xresponse, 0, sessionID, 0, 8);
-            Array.Copy(xresponse, 8, xsessionID, 0, xresponse.Length - 8);
-            byte[] secretKey = DHCrypt.DeriveKeyMaterial(CngKey.Import(xsessionID, CngKeyBlobFormat.EccPublicBlob));
+            Array.Copy(xresponse, 8, remotePublicKey, 0, xresponse.Length - 8);
+            byte[] secretKey = DHCrypt.DeriveKeyMaterial(CngKey.Import(remotePublicKey, CngKeyBlobFormat.EccPublicBlob));
             EncStr = EncryptAES(cmdLine, secretKey, sessionID);
             Rc = 1;
         }
@@ -124,10 +124,10 @@ namespace Sellalor.ThinAPI
             DHCrypt = LItem.DHCrypt;
             byte[] sessionID = new byte[8];
             byte[] xresponse = Convert.FromBase64String(response);
-            byte[] xsessionID = new byte[xresponse.Length - 8];
+            byte[] remotePublicKey = new byte[xresponse.Length - 8];
             Array.Copy(xresponse, 0, sessionID, 0, 8);
-            Array.Copy(xresponse, 8, xsessionID, 0, xresponse.Length - 8);
-            byte[] secretKey = DHCrypt.DeriveKeyMaterial(CngKey.Import(xsessionID, CngKeyBlobFormat.EccPublicBlob));
+            Array.Copy(xresponse, 8, remotePublicKey, 0, xresponse.Length - 8);
+            byte[] secretKey = DHCrypt.DeriveKeyMaterial(CngKey.Import(remotePublicKey, CngKeyBlobFormat.EccPublicBlob));
             string cmdLine = String.Format("username={0}&password={1}", HttpUtility.UrlEncode(username), HttpUtility.UrlEncode(password));
             EncStr = EncryptAES(cmdLine, secretKey, sessionID);
             Rc = 1;
@@ -224,10 +224,10 @@ namespace Sellalor.ThinAPI
             }
             byte[] sessionId = new byte[8];
             byte[] xresponse = Convert.FromBase64String(this.remoteKey);
-            byte[] xsessionID = new byte[xresponse.Length - 8];
+            byte[] remotePublicKey = new byte[xresponse.Length - 8];
             Array.Copy(xresponse, 0, sessionId, 0, 8);
-            Array.Copy(xresponse, 8, xsessionID, 0, xresponse.Length - 8);
-            byte[] secretKey = DHCrypt.DeriveKeyMaterial(CngKey.Import(xsessionID, CngKeyBlobFormat.EccPublicBlob));
+            Array.Copy(xresponse, 8, remotePublicKey, 0, xresponse.Length - 8);
+            byte[] secretKey = DHCrypt.DeriveKeyMaterial(CngKey.Import(remotePublicKey, CngKeyBlobFormat.EccPublicBlob));
             EncStr = EncryptAES(clearText,secretKey, sessionId);
             return EncStr;
 
