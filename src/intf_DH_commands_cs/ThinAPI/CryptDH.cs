@@ -18,7 +18,7 @@ namespace Sellalor.ThinAPI
         // Keep created crypt objects for conversion tasks in a list.
         public class CryptListItem
         {
-            public System.Security.Cryptography.ECDiffieHellmanCng  DHCrypt;
+            public ECDiffieHellmanCng DHCrypt;
             private DateTime creationTime;
             public bool hasExpired() {
                 return ((DateTime.Now - creationTime).TotalSeconds > 60);
@@ -182,7 +182,7 @@ namespace Sellalor.ThinAPI
                 // And send our public key to the server.
                 try
                 {
-                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                    WebResponse response = request.GetResponse();
                     try
                     {
                         using (StreamReader streamReader = new StreamReader(response.GetResponseStream()))
